@@ -91,7 +91,7 @@ internal sealed unsafe class D3D11VideoRenderer : IDisposable
         // The back buffers are 8-bit BGRA, the same format Resize passes to ResizeBuffers.
         var swapChainDescription = new SwapChainDescription
         {
-            BufferDescription = new ModeDescription(_viewWidth, _viewHeight, new Rational(60, 1), Format.B8G8R8A8_UNorm),
+            BufferDescription = new ModeDescription((uint)_viewWidth, (uint)_viewHeight, new Rational(60, 1), Format.B8G8R8A8_UNorm),
             SampleDescription = new SampleDescription(1, 0),
             BufferUsage = Usage.RenderTargetOutput,
             BufferCount = 2,
@@ -104,12 +104,12 @@ internal sealed unsafe class D3D11VideoRenderer : IDisposable
         var result = D3D11.D3D11CreateDeviceAndSwapChain(
             adapter: null,
             driverType: DriverType.Hardware,
-            creationFlags: DeviceCreationFlags.None,
+            flags: DeviceCreationFlags.None,
             featureLevels: new[] { FeatureLevel.Level_11_0 },
-            swapChainDescription: swapChainDescription,
+            swapChainDesc: swapChainDescription,
             swapChain: out var swapChain,
             device: out var device,
-            actualFeatureLevel: out _,
+            featureLevel: out _,
             immediateContext: out var context);
         if (result.Failure)
         {
@@ -158,7 +158,7 @@ internal sealed unsafe class D3D11VideoRenderer : IDisposable
         };
         var vertexBytes = MemoryMarshal.AsBytes(vertices.AsSpan()).ToArray();
         var vertexBufferDescription = new BufferDescription(
-            vertexBytes.Length,
+            (uint)vertexBytes.Length,
             BindFlags.VertexBuffer,
             ResourceUsage.Immutable,
             CpuAccessFlags.None,
@@ -208,8 +208,8 @@ internal sealed unsafe class D3D11VideoRenderer : IDisposable
         {
             y = _device.CreateTexture2D(new Texture2DDescription(
                 format: Format.R8_UNorm,
-                width: _srcWidth,
-                height: _srcHeight,
+                width: (uint)_srcWidth,
+                height: (uint)_srcHeight,
                 mipLevels: 1,
                 arraySize: 1,
                 bindFlags: BindFlags.ShaderResource,
@@ -219,8 +219,8 @@ internal sealed unsafe class D3D11VideoRenderer : IDisposable
             // bytes per row: the same byte width as a Y row, which Upload relies on.
             uv = _device.CreateTexture2D(new Texture2DDescription(
                 format: Format.R8G8_UNorm,
-                width: _srcWidth / 2,
-                height: _srcHeight / 2,
+                width: (uint)(_srcWidth / 2),
+                height: (uint)(_srcHeight / 2),
                 mipLevels: 1,
                 arraySize: 1,
                 bindFlags: BindFlags.ShaderResource,
@@ -345,7 +345,7 @@ internal sealed unsafe class D3D11VideoRenderer : IDisposable
         _rtv?.Dispose();
         _rtv = null;
         // ResizeBuffers 失败时保留原有尺寸记录
-        var resized = _swapChain.ResizeBuffers(2, width, height, Format.B8G8R8A8_UNorm, SwapChainFlags.None);
+        var resized = _swapChain.ResizeBuffers(2, (uint)width, (uint)height, Format.B8G8R8A8_UNorm, SwapChainFlags.None);
         if (resized.Success)
         {
             _viewWidth = width;
@@ -393,7 +393,7 @@ internal sealed unsafe class D3D11VideoRenderer : IDisposable
             var rows = Math.Min(_srcHeight, nv12.Length / _srcWidth);
             for (var row = 0; row < rows; row++)
             {
-                Marshal.Copy(nv12, row * _srcWidth, mappedY.DataPointer + row * mappedY.RowPitch, _srcWidth);
+                Marshal.Copy(nv12, row * _srcWidth, mappedY.DataPointer + (nint)(row * mappedY.RowPitch), _srcWidth);
             }
         }
         _context.Unmap(_textureY!, 0);
@@ -411,7 +411,7 @@ internal sealed unsafe class D3D11VideoRenderer : IDisposable
             var rows = Math.Min(_srcHeight / 2, uvSource / _srcWidth);
             for (var row = 0; row < rows; row++)
             {
-                Marshal.Copy(nv12, yPixels + row * _srcWidth, mappedUv.DataPointer + row * mappedUv.RowPitch, _srcWidth);
+                Marshal.Copy(nv12, yPixels + row * _srcWidth, mappedUv.DataPointer + (nint)(row * mappedUv.RowPitch), _srcWidth);
             }
         }
         _context.Unmap(_textureUV!, 0);
@@ -444,7 +444,7 @@ internal sealed unsafe class D3D11VideoRenderer : IDisposable
             });
             context.RSSetState(_rasterizerState);
             context.IASetInputLayout(_inputLayout);
-            context.IASetVertexBuffers(0, new[] { _vertexBuffer }, new[] { sizeof(Vertex) }, new[] { 0 });
+            context.IASetVertexBuffers(0, new[] { _vertexBuffer }, new[] { (uint)sizeof(Vertex) }, new[] { 0u });
             context.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
 
             context.VSSetShader(_vs);

@@ -100,6 +100,7 @@ public sealed class StudentConnection : IAsyncDisposable
     private PairRequestMessage? _pairRequest;
     private DateTime _pairExpiresAt;
     private int _pairAttempts;
+    private const int MaxPairAttempts = 5;
     private StudentProfile _profile;
     private StudentStatusMessage _lastStatus = new();
 
@@ -266,6 +267,45 @@ public sealed class StudentConnection : IAsyncDisposable
         // changes.
         await WriteStatusAsync(stream, null);
         return true;
+    }
+
+    /// <summary>
+    /// Answers the pair request on screen: the typed code must reproduce the request's Confirm.
+    /// Five wrong codes lock the request; on the right code the session key is trusted under the
+    /// typed name and a PairProof lets the teacher check that the student saw the same code.
+    /// </summary>
+    public async Task<PairOutcome> SubmitPairCodeAsync(string pairId, string code, string name)
+    {
+        Stream? stream;
+        PairProofMessage proof;
+        lock (_trustLock)
+        {
+            var request = _pairRequest;
+            if (request is null || request.PairId != pairId || _stream is null || _sessionTeacherKey is null || !PairingAllowed)
+                return new PairOutcome(PairStatus.Expired, 0);
+            if (_pairAttempts >= MaxPairAttempts) return new PairOutcome(PairStatus.Locked, 0);
+            if (DateTime.UtcNow >= _pairExpiresAt) return new PairOutcome(PairStatus.Expired, 0);
+            if (!Security.Verify(code, Security.PairConfirmMessage(pairId, _sessionNonce, _sessionStudentNonce, _sessionCertSha256, _sessionTeacherKey), request.Confirm))
+            {
+                _pairAttempts++;
+                return _pairAttempts >= MaxPairAttempts
+                    ? new PairOutcome(PairStatus.Locked, 0)
+                    : new PairOutcome(PairStatus.WrongCode, MaxPairAttempts - _pairAttempts);
+            }
+            _config.TeacherPublicKeys = TrustedTeachers.Add(_sessionTeacherKey, _trustedTeachersPath, name);
+            _teacherVerified = _publicKeysConfigured = true;
+            _pairRequest = null;
+            proof = new PairProofMessage
+            {
+                PairId = pairId,
+                Proof = Security.Sign(code, Security.PairProofMessage(pairId, _sessionNonce, _sessionStudentNonce, _sessionCertSha256, _sessionTeacherKey)),
+                StudentName = _lastStatus.StudentName
+            };
+            stream = _stream;
+        }
+        await WriteJsonAsync(stream, PacketType.PairProof, proof, CancellationToken.None);
+        await WriteStatusAsync(stream, null);
+        return new PairOutcome(PairStatus.Success, MaxPairAttempts);
     }
 
     /// <summary>
@@ -471,7 +511,7 @@ public sealed class StudentConnection : IAsyncDisposable
                     var packet = await ReadAsync(stream, readTimeout, token, heartbeatActive, maxPayload: 16 * 1024 * 1024);
                     switch (packet.Type)
                     {
-                        case PacketType.VideoStart:
+                        case PacketType.Start:
                             // A blocked local session ignores the presentation, but VideoStop
                             // below is also skipped so no stop event arrives without a start.
                             if (blockPresentation) break;
@@ -488,22 +528,22 @@ public sealed class StudentConnection : IAsyncDisposable
                                 : PacketIO.ReadJson<VideoStartInfo>(packet);
                             PresentationStarted?.Invoke(info);
                             break;
-                        case PacketType.VideoData:
+                        case PacketType.Frame:
                             // Frames from an unverified teacher are dropped. The await makes a
                             // slow frame handler throttle reading.
                             if (!blockPresentation && TeacherVerified && FrameReceived is not null)
                                 await FrameReceived(packet.Payload);
                             break;
-                        case PacketType.VideoStop:
+                        case PacketType.Stop:
                             // Stopping needs no trust, so an unverified teacher can only end a
                             // presentation, never begin one.
                             if (!blockPresentation)
                                 PresentationStopped?.Invoke();
                             break;
-                        case PacketType.Heartbeat:
+                        case PacketType.Ping:
                             heartbeatActive = true;
                             // Echo so the teacher sees bidirectional liveness
-                            await WriteAsync(stream, PacketType.Heartbeat, null, token);
+                            await WriteAsync(stream, PacketType.Ping, null, token);
                             break;
                         case PacketType.Command:
                             lastCommandSeq = HandleCommand(packet, challenge.Nonce, studentNonce,

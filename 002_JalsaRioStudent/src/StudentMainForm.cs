@@ -647,7 +647,7 @@ public sealed class StudentMainForm : Form
         var card = new TeacherPairingForm(request, async (code, name) =>
         {
             var outcome = await _connection.SubmitPairCodeAsync(request.PairId, code, name);
-            if (outcome.Status == PairOutcomeStatus.Trusted)
+            if (outcome.Status == PairStatus.Success)
             {
                 _pendingPair = null;
                 SetStatus("已信任教师机“" + (TrustedTeachers.NameOf(request.TeacherKey) ?? request.Address) + "”");

@@ -1,4 +1,4 @@
-using JalsaRio.Shared.Security;
+using JalsaRio.Shared;
 
 namespace JalsaRio.Student;
 

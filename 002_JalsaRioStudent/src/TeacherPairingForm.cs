@@ -60,7 +60,7 @@ internal sealed class TeacherPairingForm : FluentForm
             switch (outcome.Status)
             {
                 case PairStatus.Success: Close(); break;
-                case PairStatus.WrongCode: _accept.Enabled = _defer.Enabled = _codeBox.Enabled = _nameBox.Enabled = true; ShowError($"验证码不正确，还可尝试 {outcome.AttemptsRemaining} 次"); break;
+                case PairStatus.WrongCode: _accept.Enabled = _defer.Enabled = _codeBox.Enabled = _nameBox.Enabled = true; ShowError($"验证码不正确，还可尝试 {outcome.RemainingAttempts} 次"); break;
                 case PairStatus.Locked: ShowError("连续输入错误已达 5 次，请在教师机重新发起配对"); break;
                 default: ShowError("验证码已过期，请在教师机重新发起配对"); break;
             }

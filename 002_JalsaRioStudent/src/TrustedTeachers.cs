@@ -92,6 +92,13 @@ internal static partial class TrustedTeachers
         finally { File.Delete(temp); }
     }
 
+    /// <summary>The stored list, oldest first, with the names kept beside the keys.</summary>
+    internal static List<TrustedTeacher> LoadEntries(string? path = null)
+    {
+        path = Path.GetFullPath(path ?? DefaultPath);
+        lock (StoreLock) return ReadEntries(path);
+    }
+
     /// <summary>Serializes read-modify-write mutations of the store.</summary>
     private static T Update<T>(string? path, Func<List<TrustedTeacher>, T> change)
     {
