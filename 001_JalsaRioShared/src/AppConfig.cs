@@ -29,11 +29,14 @@ public sealed class AppConfig
     public static string GetConfigPath(string role) => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalsaRio", role, "config.json");
 
+    /// <summary>A fresh install writes the defaults, so there is a file to edit.</summary>
     public static AppConfig Load(string role)
     {
+        var path = GetConfigPath(role);
         try
         {
-            var config = JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(GetConfigPath(role)),
+            if (!File.Exists(path)) new AppConfig().Save(path);
+            var config = JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(path),
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip });
             if (config is not null)
             {

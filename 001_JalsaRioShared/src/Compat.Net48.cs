@@ -3,6 +3,7 @@
  * Framework lacks and no package supplies. The callback and protocols are handed to the
  * framework's own SslStream.
  */
+using System.Reflection;
 using System.Security.Authentication;
 
 namespace System.Net.Security
@@ -20,6 +21,11 @@ public static class SslStreamCompat
     public static async Task AuthenticateAsClientAsync(this SslStream stream, SslClientAuthenticationOptions options,
         CancellationToken token)
     {
+        // The framework takes the callback only in the SslStream constructor; Mono's SslStream
+        // sets it through this private method, which the handshake then consults.
+        if (options.RemoteCertificateValidationCallback is { } callback)
+            typeof(SslStream).GetMethod("SetAndVerifyValidationCallback", BindingFlags.Instance | BindingFlags.NonPublic)
+                ?.Invoke(stream, [callback]);
         // The framework overload has no token, so cancelling closes the stream to end the handshake.
         using (token.Register(stream.Dispose))
         {
