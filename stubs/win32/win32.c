@@ -24,6 +24,12 @@ int GdipDisposeImage(void *image);
 int GdipCreateSolidFill(unsigned int argb, void **brush);
 int GdipFillRectangleI(void *graphics, void *brush, int x, int y, int width, int height);
 int GdipDeleteBrush(void *brush);
+int GdipGetDC(void *graphics, void **hdc);
+int GdipReleaseDC(void *graphics, void *hdc);
+
+/* libgdiplus keeps a graphics busy while its DC is out, so each call draws between a release
+   and a new GetDC, leaving the graphics as the caller's GetHdc left it. */
+#define ON_GRAPHICS(graphics, call) do { void *again; GdipReleaseDC(graphics, graphics); status = (call); GdipGetDC(graphics, &again); } while (0)
 
 static Brush stock_brushes[] = { {KIND_BRUSH, 0xFFFFFFFF}, {KIND_BRUSH, 0xFFC0C0C0}, {KIND_BRUSH, 0xFF808080}, {KIND_BRUSH, 0xFF404040}, {KIND_BRUSH, 0xFF000000} };
 
@@ -89,7 +95,8 @@ int FillRect(void *hdc, const RECT *rect, void *brush)
     unsigned int argb = brush && ((Object *)brush)->kind == KIND_BRUSH ? ((Brush *)brush)->argb : 0xFF000000;
     if (!hdc || !rect || rect->right <= rect->left || rect->bottom <= rect->top) return 0;
     if (GdipCreateSolidFill(argb, &fill) != 0) return 0;
-    int status = GdipFillRectangleI(hdc, fill, rect->left, rect->top, rect->right - rect->left, rect->bottom - rect->top);
+    int status;
+    ON_GRAPHICS(hdc, GdipFillRectangleI(hdc, fill, rect->left, rect->top, rect->right - rect->left, rect->bottom - rect->top));
     GdipDeleteBrush(fill);
     return status == 0;
 }
@@ -103,7 +110,8 @@ int StretchBlt(void *dest, int x, int y, int w, int h, void *source, int sx, int
     int stride = dib->width * 4;
     unsigned char *first = dib->top_down ? dib->bits : dib->bits + (size_t)stride * (dib->height - 1);
     if (GdipCreateBitmapFromScan0(dib->width, dib->height, dib->top_down ? stride : -stride, 0x00022009 /* 32bppRGB */, first, &bitmap) != 0) return 0;
-    int status = GdipDrawImageRectRectI(dest, bitmap, x, y, w, h, sx, sy, sw, sh, 2 /* UnitPixel */, NULL, NULL, NULL);
+    int status;
+    ON_GRAPHICS(dest, GdipDrawImageRectRectI(dest, bitmap, x, y, w, h, sx, sy, sw, sh, 2 /* UnitPixel */, NULL, NULL, NULL));
     GdipDisposeImage(bitmap);
     return status == 0;
 }
