@@ -1,0 +1,93 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using JalsaRio.Shared;
+using JalsaRio.Student;
+
+namespace JalsaRio.Tests;
+
+public class RulesTests
+{
+    [Fact]
+    public async Task DiscoveryAnswersOnlyRequestsSignedWithTheSharedKey()
+    {
+        const int port = 47911;
+        var listener = new DiscoveryListener(new AppConfig { SharedKey = TestTeacher.SharedKey, DiscoveryPort = port });
+        var found = new TaskCompletionSource<IPEndPoint>();
+        listener.TeacherFound += endpoint => found.TrySetResult(endpoint);
+        listener.Start();
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        async Task SendAsync(string key, string nonce)
+        {
+            var datagram = DiscoveryJson.Serialize(new DiscoveryRequest
+            { Magic = "JalsaRio-LAN-V1", Nonce = nonce, TcpPort = 47900, Auth = Security.Sign(key, Security.DiscoveryRequestMessage(nonce)) });
+            await udp.SendAsync(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, port));
+        }
+
+        await SendAsync("wrong-key", "n1");
+        await SendAsync(TestTeacher.SharedKey, "n2");
+        var reply = await udp.ReceiveAsync();
+        var response = DiscoveryJson.Deserialize<DiscoveryResponse>(reply.Buffer)!;
+        Assert.True(Security.Verify(TestTeacher.SharedKey, Security.DiscoveryResponseMessage("n2", response.MachineName), response.Auth));
+        Assert.Equal(47900, (await found.Task).Port);
+        await listener.DisposeAsync();
+    }
+
+    [Fact]
+    public void UpdateManifestMustCarryTheReleaseSignature()
+    {
+        using var release = new TestTeacher(trusted: false);
+        var manifest = new UpdateManifest { LatestVersion = "9.0.0", Notes = "n", WinStudentDeltaSha256 = new string('a', 64), WinStudentDeltaSize = 10 };
+        manifest.Signature = release.Sign(manifest.SignedPayload());
+        manifest.SignatureV2 = release.Sign(manifest.SignedPayloadV2());
+        var json = JsonSerializer.Serialize(manifest);
+        Assert.True(UpdateChecker.VerifyAndCompare(json, release.PublicKey, "2.8.6", "windows").HasUpdate);
+
+        manifest.WinStudentDeltaSize = 11;
+        Assert.Throws<UnauthorizedAccessException>(() => UpdateChecker.VerifyAndCompare(JsonSerializer.Serialize(manifest), release.PublicKey, "2.8.6", "windows"));
+        Assert.False(TeacherKey.Verify("not a key", "m", manifest.Signature));
+    }
+
+    [Fact]
+    public async Task PacketsOverTheLimitOrCutShortAreRefused()
+    {
+        var stream = new MemoryStream();
+        await PacketIO.WriteAsync(stream, PacketType.Frame, new byte[100], CancellationToken.None);
+        stream.Position = 0;
+        await Assert.ThrowsAsync<InvalidDataException>(() => PacketIO.ReadAsync(stream, 99, false, CancellationToken.None));
+        var cut = new MemoryStream(stream.ToArray(), 0, 50);
+        await Assert.ThrowsAsync<EndOfStreamException>(() => PacketIO.ReadAsync(cut, 1000, false, CancellationToken.None));
+    }
+
+    [Fact]
+    public void InputRulesOfTheStudentApp()
+    {
+        Assert.Equal("123456", TeacherPairing.NormalizeCode("１２3-45 6"));
+        Assert.False(UnlockPassword.Matches("", ""));
+        Assert.True(UnlockPassword.Matches("8866", "8866"));
+        Assert.False(UnlockPassword.Matches("8867", "8866"));
+        Assert.Equal("PC-01", StudentProfile.FormatDisplayName("PC-01", StudentProfile.CleanField(" \t", 20), ""));
+        Assert.True(UrlValidator.TryValidate("https://www.example.com/a", ["example.com"], out _, out _));
+        Assert.False(UrlValidator.TryValidate("https://badexample.com/", ["example.com"], out _, out _));
+        Assert.False(UrlValidator.TryValidate("file:///etc/passwd", [], out _, out _));
+        Assert.True(FileTransferValidator.TryValidateOffer(new FileOfferMessage { TransferId = "t", FileName = "..\\..\\x.txt", Size = 1, Sha256 = new string('a', 64) }, false, out var safeName, out _));
+        Assert.Equal("x.txt", safeName);
+        Assert.False(FileTransferValidator.TryValidateOffer(new FileOfferMessage { TransferId = "t", FileName = "x.txt", Size = 1, Sha256 = new string('a', 64) }, true, out _, out _));
+    }
+
+    [Fact]
+    public async Task DecoderTurnsTheTeachersStreamIntoFrames()
+    {
+        var ffmpeg = new System.Diagnostics.ProcessStartInfo("ffmpeg", "-loglevel error -f lavfi -i testsrc=size=320x240:rate=30 -frames:v 300 -c:v libx264 -preset ultrafast -tune zerolatency -g 30 -pix_fmt yuv420p -f mpegts pipe:1") { RedirectStandardOutput = true, UseShellExecute = false };
+        using var encoder = System.Diagnostics.Process.Start(ffmpeg)!;
+        var ts = new MemoryStream();
+        await encoder.StandardOutput.BaseStream.CopyToAsync(ts);
+        await using var decoder = new H264Decoder(new VideoStartInfo { Width = 320, Height = 240 }, 160, 120, false, H264Decoder.OutputFormat.Bgra);
+        var frame = new TaskCompletionSource<byte[]>();
+        decoder.FrameDecoded += data => frame.TrySetResult(data);
+        decoder.Start();
+        await decoder.WriteChunkAsync(ts.ToArray(), CancellationToken.None);
+        Assert.Same(frame.Task, await Task.WhenAny(frame.Task, Task.Delay(15000)));
+        Assert.Equal(160 * 120 * 4, frame.Task.Result.Length);
+    }
+}
