@@ -836,7 +836,8 @@ public sealed class StudentMainForm : Form
             if (!_closeReady) SetStatus("等待教师机连接");
             return;
         }
-        CancelDisconnectUnlock();
+        // Each failed reconnect attempt ends here too; it must not restart a running countdown.
+        if (_disconnectUnlockCts is not null) return;
         _disconnectUnlockCts = new CancellationTokenSource();
         SetStatus($"连接中断 · {_config.DisconnectUnlockSeconds} 秒后自动解锁");
         _ = UnlockAfterDisconnectAsync(_disconnectUnlockCts.Token);
