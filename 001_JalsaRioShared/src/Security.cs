@@ -31,10 +31,15 @@ public static class Security
         byte[] given;
         try { given = Convert.FromBase64String(auth ?? string.Empty); }
         catch (FormatException) { return false; }
-        var expected = Convert.FromBase64String(Sign(key, message));
-        if (given.Length != expected.Length) return false;
+        return FixedTimeEquals(given, Convert.FromBase64String(Sign(key, message)));
+    }
+
+    /// <summary>Equal length and bytes, compared without stopping at the first difference.</summary>
+    public static bool FixedTimeEquals(byte[] a, byte[] b)
+    {
+        if (a.Length != b.Length) return false;
         var diff = 0;
-        for (var i = 0; i < given.Length; i++) diff |= given[i] ^ expected[i];
+        for (var i = 0; i < a.Length; i++) diff |= a[i] ^ b[i];
         return diff == 0;
     }
 

@@ -108,13 +108,9 @@ public sealed class H264Decoder : IAsyncDisposable
     {
         if (Interlocked.Exchange(ref _disposed, 1) == 1) return;
         await _writeLock.WaitAsync().ConfigureAwait(false);
-        try
-        {
-            try { _process.StandardInput.Close(); } catch (Exception) { }
-            try { if (!_process.HasExited) _process.Kill(); } catch (Exception) { }
-        }
-        catch (InvalidOperationException) { }
-        finally { _writeLock.Release(); }
+        try { _process.StandardInput.Close(); } catch (Exception) { }
+        try { if (!_process.HasExited) _process.Kill(); } catch (Exception) { }
+        _writeLock.Release();
         if (_readTask is not null) await _readTask.ConfigureAwait(false);
         _process.Dispose();
     }

@@ -59,11 +59,8 @@ internal static class UnlockPassword
     {
         if (string.IsNullOrEmpty(configured)) return false;
         using var sha = SHA256.Create();
-        var a = sha.ComputeHash(Encoding.UTF8.GetBytes(entered ?? string.Empty));
-        var b = sha.ComputeHash(Encoding.UTF8.GetBytes(configured));
-        var diff = 0;
-        for (var i = 0; i < a.Length; i++) diff |= a[i] ^ b[i];
-        return diff == 0;
+        return JalsaRio.Shared.Security.FixedTimeEquals(sha.ComputeHash(Encoding.UTF8.GetBytes(entered ?? string.Empty)),
+            sha.ComputeHash(Encoding.UTF8.GetBytes(configured)));
     }
 }
 

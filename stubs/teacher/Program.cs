@@ -6,7 +6,6 @@
  *
  *   dotnet JalsaRio.TeacherStandIn.dll [--shared-key K] [--port 47900] [--discovery-port 47901] [--state DIR]
  */
-using System.Diagnostics;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
