@@ -49,6 +49,40 @@ public class RulesTests
     }
 
     [Fact]
+    public void StagedUpdateNeedsTheReleaseKey()
+    {
+        using var release = new TestTeacher(trusted: false);
+        using var other = new TestTeacher(trusted: false);
+        var staging = DeltaUpdateHelper.StagingDirectory;
+        string manifestPath = Path.Combine(staging, "manifest.json"), deltaPath = Path.Combine(staging, "delta.zip");
+        var created = Directory.Exists(Path.GetDirectoryName(staging)) ? Directory.Exists(staging) ? null : staging : Path.GetDirectoryName(staging);
+        var kept = new[] { manifestPath, deltaPath }.Where(File.Exists).ToDictionary(p => p, File.ReadAllBytes);
+        var install = Path.Combine(Path.GetTempPath(), "jr-install-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(install);
+        try
+        {
+            foreach (var path in kept.Keys) File.Delete(path);
+            Assert.Equal(2, DeltaUpdateHelper.ApplyStagedSystemUpdate(install, "Student", release.PublicKey, "2.8.6"));
+
+            byte[] delta = [1, 2, 3];
+            var manifest = new UpdateManifest { LatestVersion = "9.0.0", Notes = "n", BaseGeneration = UpdateChecker.CurrentBaseGeneration, WinStudentDeltaSha256 = FileTransferValidator.Sha256Hex(delta), WinStudentDeltaSize = delta.Length };
+            manifest.Signature = other.Sign(manifest.SignedPayload());
+            manifest.SignatureV2 = other.Sign(manifest.SignedPayloadV2());
+            Directory.CreateDirectory(staging);
+            File.WriteAllText(manifestPath, JsonSerializer.Serialize(manifest));
+            File.WriteAllBytes(deltaPath, delta);
+            Assert.Equal(9, DeltaUpdateHelper.ApplyStagedSystemUpdate(install, "Student", release.PublicKey, "2.8.6"));
+            Assert.False(File.Exists(manifestPath) || File.Exists(deltaPath));
+        }
+        finally
+        {
+            foreach (var pair in kept) File.WriteAllBytes(pair.Key, pair.Value);
+            if (created is not null && Directory.Exists(created)) Directory.Delete(created, true);
+            Directory.Delete(install, true);
+        }
+    }
+
+    [Fact]
     public async Task PacketsOverTheLimitOrCutShortAreRefused()
     {
         var stream = new MemoryStream();

@@ -74,6 +74,18 @@ public class SessionTests
         Directory.Delete(root, true);
     }
 
+    [Fact]
+    public async Task SavedSeatAndNameReachTheTeacher()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "jr-profile-" + Guid.NewGuid().ToString("N") + ".json");
+        new StudentProfile { SeatNumber = "12", StudentName = "张三" }.Save(path);
+        using var teacher = new TestTeacher(trusted: true);
+        teacher.Student.Profile = StudentProfile.Load(path);
+        File.Delete(path);
+        var status = await teacher.HandshakeAsync();
+        Assert.Equal(("12", "张三"), (status.SeatNumber, status.StudentName));
+    }
+
     private static async Task<(TestTeacher Teacher, PairRequestInfo Request, string Code)> RequestPairingAsync(int expiresInSeconds = 60)
     {
         var teacher = new TestTeacher(trusted: false);
@@ -112,6 +124,20 @@ public class SessionTests
         Assert.Equal("李老师", TrustedTeachers.NameOf(teacher.PublicKey, teacher.TrustedPath));
         await teacher.CommandAsync("remind", payload: "after");
         Assert.Equal("after", await Within(reminded));
+    }
+
+    [Fact]
+    public void TrustedTeachersKeepTheirNamesUntilRemoved()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "jr-trust-" + Guid.NewGuid().ToString("N") + ".json");
+        TrustedTeachers.Add("AQID", path, "李老师");
+        TrustedTeachers.Add("BAUG", path, "讲台");
+        Assert.Equal(["李老师", "讲台"], TrustedTeachers.LoadEntries(path).Select(e => e.Name));
+        Assert.True(TrustedTeachers.Rename("AQID", " 三班\n", path));
+        Assert.Equal("三班", TrustedTeachers.NameOf("AQID", path));
+        Assert.True(TrustedTeachers.Remove("AQID", path));
+        Assert.Equal(["BAUG"], TrustedTeachers.Load(path));
+        File.Delete(path);
     }
 
     [Fact]
