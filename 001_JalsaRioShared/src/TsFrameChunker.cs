@@ -118,7 +118,12 @@ public sealed class TsFrameChunker
             HandlePacket(data.Slice(index, PacketSize), frames);
             index += PacketSize;
         }
-        // Fewer than 188 bytes remain here, so they fit in _pending.
+        // Fewer than 188 bytes remain here, so they fit in _pending; stray bytes before the next
+        // sync byte are dropped, so a held partial packet always starts in sync.
+        while (index < data.Length && data[index] != 0x47)
+        {
+            index++;
+        }
         var remaining = data.Length - index;
         if (remaining > 0)
         {

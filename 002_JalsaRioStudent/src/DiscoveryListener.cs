@@ -1,9 +1,10 @@
 /*
  * Answers discovery datagrams from the teacher on the configured UDP port. Start binds the socket
  * and launches a receive loop. The loop ignores any request that lacks the expected magic, a
- * nonce, a valid TCP port or an Auth that verifies under the shared key. A valid request gets a
- * signed reply, tied to its nonce and this machine's name, sent back to the sender, and the
- * teacher's address is then reported together with the TCP port from the request. DisposeAsync
+ * nonce, a valid TCP port or an Auth that verifies under the shared key, and any request whose
+ * nonce was already answered, since only the nonce is signed. A valid request gets a signed
+ * reply, tied to its nonce and this machine's name, sent back to the sender, and the teacher's
+ * address is then reported together with the TCP port from the request. DisposeAsync
  * stops the loop and frees the socket.
  */
 using System.Net;
@@ -18,6 +19,7 @@ public sealed class DiscoveryListener : IAsyncDisposable
     private UdpClient? _udp;
     private Task? _listenTask;
     private readonly CancellationTokenSource _stopping = new();
+    private readonly HashSet<string> _answeredNonces = new();
     public DiscoveryListener(AppConfig config)
     {
         _config = config;
@@ -51,7 +53,8 @@ public sealed class DiscoveryListener : IAsyncDisposable
                     || request.Magic != "JalsaRio-LAN-V1"
                     || string.IsNullOrWhiteSpace(request.Nonce)
                     || request.TcpPort is < 1 or > 65535
-                    || !Security.Verify(_config.SharedKey, Security.DiscoveryRequestMessage(request.Nonce), request.Auth))
+                    || !Security.Verify(_config.SharedKey, Security.DiscoveryRequestMessage(request.Nonce), request.Auth)
+                    || !_answeredNonces.Add(request.Nonce))
                 {
                     continue;
                 }

@@ -183,6 +183,7 @@ public sealed class PresentationForm : FluentForm
             // caller sees the construction failure.
             _renderer?.Dispose();
             _renderer = null;
+            _ = _decoder?.DisposeAsync();
             lock (_surfaceLock)
             {
                 ReleaseSurfaceLocked();
@@ -1012,7 +1013,7 @@ public sealed class PresentationForm : FluentForm
     }
 
     /// <summary>
-    /// Clearing WS_CLIPCHILDREN lets the form's own drawing cover child areas; WS_EX_TOOLWINDOW
+    /// WS_CLIPCHILDREN keeps the form's own drawing off the window toolbar; WS_EX_TOOLWINDOW
     /// keeps the window out of the taskbar and Alt+Tab.
     /// </summary>
     protected override CreateParams CreateParams
@@ -1020,8 +1021,8 @@ public sealed class PresentationForm : FluentForm
         get
         {
             var parameters = base.CreateParams;
-            // Clear WS_CLIPCHILDREN.
-            parameters.Style &= ~0x02000000;
+            // Set WS_CLIPCHILDREN.
+            parameters.Style |= 0x02000000;
             // WS_EX_TOOLWINDOW.
             parameters.ExStyle |= 0x00000080;
             return parameters;

@@ -214,12 +214,11 @@ public sealed class ReferenceImageForm : FluentForm
     }
 
     /// <summary>
-    /// In fit mode the toolbar strip is left out, so a fitted image is not drawn under the buttons.
-    /// In manual mode centring uses the full height, and the value never drops below 1.
+    /// The toolbar strip is left out, so a fitted image is not drawn under the buttons and does not
+    /// move when zoom or drag leaves fit mode; the value never drops below 1.
     /// </summary>
-    private int ImageAreaHeight => _fitMode
-        ? Math.Max(1, _canvas.ClientSize.Height - _tools.Height - FluentTheme.Px(this, 16))
-        : _canvas.ClientSize.Height;
+    private int ImageAreaHeight =>
+        Math.Max(1, _canvas.ClientSize.Height - _tools.Height - FluentTheme.Px(this, 16));
 
     internal override void RefreshAppearance()
     {
@@ -343,7 +342,7 @@ public sealed class ReferenceImageForm : FluentForm
         {
             // The /select switch opens the containing folder with the file highlighted. Failures
             // are ignored.
-            try { Process.Start("explorer.exe", $"/select,\"{_filePath}\""); }
+            try { Process.Start("explorer.exe", $"/select,\"{_filePath}\"")?.Dispose(); }
             catch { }
         }
     }
@@ -410,7 +409,7 @@ public sealed class FileReceivedToastForm : FluentForm
             {
                 if (File.Exists(_filePath))
                 {
-                    Process.Start("explorer.exe", $"/select,\"{_filePath}\"");
+                    Process.Start("explorer.exe", $"/select,\"{_filePath}\"")?.Dispose();
                 }
             }
             catch { }

@@ -252,6 +252,7 @@ public sealed class StudentConnection : IAsyncDisposable
     public async Task<bool> TrustSessionTeacher(string? expectedKey = null)
     {
         Stream? stream;
+        StudentStatusMessage status;
         lock (_trustLock)
         {
             if (!PairingAllowed || _stream is null || _sessionTeacherKey is null ||
@@ -262,10 +263,11 @@ public sealed class StudentConnection : IAsyncDisposable
             _config.TeacherPublicKeys = TrustedTeachers.Add(_sessionTeacherKey, _trustedTeachersPath, null);
             _teacherVerified = _publicKeysConfigured = true;
             stream = _stream;
+            status = _lastStatus;
         }
-        // Sent outside the lock because it awaits. It tells the teacher a fresh status after trust
-        // changes.
-        await WriteStatusAsync(stream, null);
+        // Sent outside the lock because it awaits. It tells the teacher the last status again
+        // after trust changes.
+        await WriteStatusAsync(stream, status);
         return true;
     }
 
@@ -278,6 +280,7 @@ public sealed class StudentConnection : IAsyncDisposable
     {
         Stream? stream;
         PairProofMessage proof;
+        StudentStatusMessage status;
         lock (_trustLock)
         {
             var request = _pairRequest;
@@ -302,9 +305,10 @@ public sealed class StudentConnection : IAsyncDisposable
                 StudentName = _lastStatus.StudentName
             };
             stream = _stream;
+            status = _lastStatus;
         }
         await WriteJsonAsync(stream, PacketType.PairProof, proof, CancellationToken.None);
-        await WriteStatusAsync(stream, null);
+        await WriteStatusAsync(stream, status);
         return new PairOutcome(PairStatus.Success, MaxPairAttempts);
     }
 

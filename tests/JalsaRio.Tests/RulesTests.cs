@@ -13,14 +13,14 @@ public class RulesTests
     {
         const int port = 47911;
         var listener = new DiscoveryListener(new AppConfig { SharedKey = TestTeacher.SharedKey, DiscoveryPort = port });
-        var found = new TaskCompletionSource<IPEndPoint>();
-        listener.TeacherFound += endpoint => found.TrySetResult(endpoint);
+        using var found = new System.Collections.Concurrent.BlockingCollection<int>();
+        listener.TeacherFound += endpoint => found.Add(endpoint.Port);
         listener.Start();
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        async Task SendAsync(string key, string nonce)
+        async Task SendAsync(string key, string nonce, int tcpPort = 47900)
         {
             var datagram = DiscoveryJson.Serialize(new DiscoveryRequest
-            { Magic = "JalsaRio-LAN-V1", Nonce = nonce, TcpPort = 47900, Auth = Security.Sign(key, Security.DiscoveryRequestMessage(nonce)) });
+            { Magic = "JalsaRio-LAN-V1", Nonce = nonce, TcpPort = tcpPort, Auth = Security.Sign(key, Security.DiscoveryRequestMessage(nonce)) });
             await udp.SendAsync(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, port));
         }
 
@@ -29,7 +29,11 @@ public class RulesTests
         var reply = await udp.ReceiveAsync();
         var response = DiscoveryJson.Deserialize<DiscoveryResponse>(reply.Buffer)!;
         Assert.True(Security.Verify(TestTeacher.SharedKey, Security.DiscoveryResponseMessage("n2", response.MachineName), response.Auth));
-        Assert.Equal(47900, (await found.Task).Port);
+        // A request seen again, whatever port it now names, gets no second answer.
+        await SendAsync(TestTeacher.SharedKey, "n2", 47999);
+        await SendAsync(TestTeacher.SharedKey, "n3", 47902);
+        int Next() => found.TryTake(out var tcpPort, 10000) ? tcpPort : 0;
+        Assert.Equal((47900, 47902), (Next(), Next()));
         await listener.DisposeAsync();
     }
 

@@ -89,6 +89,7 @@ public class SessionTests
     private static async Task<(TestTeacher Teacher, PairRequestInfo Request, string Code)> RequestPairingAsync(int expiresInSeconds = 60)
     {
         var teacher = new TestTeacher(trusted: false);
+        teacher.Student.Profile = new StudentProfile { SeatNumber = "12", StudentName = "张三" };
         var requested = new TaskCompletionSource<PairRequestInfo>();
         teacher.Student.PairRequested += info => requested.TrySetResult(info);
         await teacher.HandshakeAsync();
@@ -120,10 +121,25 @@ public class SessionTests
 
         var proof = PacketIO.ReadJson<PairProofMessage>(await teacher.ReadAsync(PacketType.PairProof));
         Assert.True(Security.Verify(code, Security.PairProofMessage("p1", teacher.Nonce, teacher.Hello.StudentNonce, TestTeacher.CertSha256, teacher.PublicKey), proof.Proof));
+        var status = PacketIO.ReadJson<StudentStatusMessage>(await teacher.ReadAsync(PacketType.StudentStatus));
+        Assert.Equal(("12", "张三"), (status.SeatNumber, status.StudentName));
         Assert.True(teacher.Student.TeacherVerified);
         Assert.Equal("李老师", TrustedTeachers.NameOf(teacher.PublicKey, teacher.TrustedPath));
         await teacher.CommandAsync("remind", payload: "after");
         Assert.Equal("after", await Within(reminded));
+    }
+
+    [Fact]
+    public async Task TrustingTheSessionTeacherResendsTheLastStatus()
+    {
+        var (teacher, request, _) = await RequestPairingAsync();
+        using (teacher)
+        {
+            Assert.True(await teacher.Student.TrustSessionTeacher(request.TeacherKey));
+            var status = PacketIO.ReadJson<StudentStatusMessage>(await teacher.ReadAsync(PacketType.StudentStatus));
+            Assert.Equal(("12", "张三"), (status.SeatNumber, status.StudentName));
+            Assert.True(teacher.Student.TeacherVerified);
+        }
     }
 
     [Fact]
