@@ -252,7 +252,6 @@ public sealed class StudentConnection : IAsyncDisposable
     public async Task<bool> TrustSessionTeacher(string? expectedKey = null)
     {
         Stream? stream;
-        StudentStatusMessage status;
         lock (_trustLock)
         {
             if (!PairingAllowed || _stream is null || _sessionTeacherKey is null ||
@@ -263,11 +262,10 @@ public sealed class StudentConnection : IAsyncDisposable
             _config.TeacherPublicKeys = TrustedTeachers.Add(_sessionTeacherKey, _trustedTeachersPath, null);
             _teacherVerified = _publicKeysConfigured = true;
             stream = _stream;
-            status = _lastStatus;
         }
         // Sent outside the lock because it awaits. It tells the teacher the last status again
         // after trust changes.
-        await WriteStatusAsync(stream, status);
+        await WriteStatusAsync(stream, null);
         return true;
     }
 
@@ -280,7 +278,6 @@ public sealed class StudentConnection : IAsyncDisposable
     {
         Stream? stream;
         PairProofMessage proof;
-        StudentStatusMessage status;
         lock (_trustLock)
         {
             var request = _pairRequest;
@@ -305,10 +302,9 @@ public sealed class StudentConnection : IAsyncDisposable
                 StudentName = _lastStatus.StudentName
             };
             stream = _stream;
-            status = _lastStatus;
         }
         await WriteJsonAsync(stream, PacketType.PairProof, proof, CancellationToken.None);
-        await WriteStatusAsync(stream, status);
+        await WriteStatusAsync(stream, null);
         return new PairOutcome(PairStatus.Success, MaxPairAttempts);
     }
 
@@ -323,14 +319,13 @@ public sealed class StudentConnection : IAsyncDisposable
     }
 
     /// <summary>
-    /// A null status is recorded as an empty status. What goes on the wire is a default status
-    /// carrying only the app version.
+    /// A null status sends the last recorded status again, so a resend after trust keeps the
+    /// student's name and seat.
     /// </summary>
     private async Task WriteStatusAsync(Stream stream, StudentStatusMessage? status)
     {
-        lock (_trustLock) _lastStatus = status ?? new StudentStatusMessage();
-        await WriteJsonAsync(stream, PacketType.StudentStatus,
-            status ?? new StudentStatusMessage { AppVersion = JalsaRio.Shared.AppVersion.Current }, CancellationToken.None);
+        lock (_trustLock) status = _lastStatus = status ?? _lastStatus;
+        await WriteJsonAsync(stream, PacketType.StudentStatus, status, CancellationToken.None);
     }
 
     /// <summary>
