@@ -98,11 +98,6 @@ public static class FileChunkCodec
 /// <summary>One whole video frame cut from the transport stream.</summary>
 public sealed record TsFrame(byte[] Data, bool IsKeyframe);
 
-public static class AppVersion
-{
-    public static string Current => ProtocolInfo.AppVersion;
-}
-
 public static class DisplayModes
 {
     public const string Fullscreen = "fullscreen";

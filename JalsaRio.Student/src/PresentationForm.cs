@@ -224,7 +224,7 @@ public sealed class PresentationForm : FluentForm
     /// <summary>
     /// Window mode is never locked, and a teacher close or correct password ends the lock for good.
     /// </summary>
-    public bool IsLocked => Mode == "fullscreen" && !_allowClose;
+    public bool IsLocked => Mode == DisplayModes.Fullscreen && !_allowClose;
     public event Action? EmergencyUnlocked;
     public event Action? RaiseHandToggled;
 
@@ -427,7 +427,7 @@ public sealed class PresentationForm : FluentForm
         if (!keepCurrentMode)
         {
             // A stream without a display mode opens in fullscreen.
-            SetMode(info.DisplayMode ?? "fullscreen");
+            SetMode(info.DisplayMode ?? DisplayModes.Fullscreen);
         }
         SyncRendererSize();
         Invalidate();
@@ -490,7 +490,7 @@ public sealed class PresentationForm : FluentForm
     private void ApplyModeLayout()
     {
         Text = "教师演示";
-        if (Mode == "fullscreen")
+        if (Mode == DisplayModes.Fullscreen)
         {
             _windowBar.Visible = false;
             FormBorderStyle = FormBorderStyle.None;
@@ -521,7 +521,7 @@ public sealed class PresentationForm : FluentForm
         {
             return;
         }
-        if (Mode == "fullscreen")
+        if (Mode == DisplayModes.Fullscreen)
         {
             try
             {
@@ -563,7 +563,7 @@ public sealed class PresentationForm : FluentForm
         {
             scale = Math.Min(1.0, scale);
         }
-        if (Mode == "window")
+        if (Mode == DisplayModes.Window)
         {
             scale = _cropToFill
                 ? Math.Max((double)viewW / srcW, (double)viewH / srcH)

@@ -52,9 +52,6 @@ internal sealed class UnlockDialog : FluentForm
 
 internal static class Program
 {
-    private const string TrustedUnlockPublicKey =
-        "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAElOVy5b+Y9jZH/23e0FST9UNa/bhXZEsn4+sBw1FhgSxFwRTysNhBlXTKlmpfzmKizStQ7MurW1Fh2v76gE4Kpg==";
-
     [STAThread]
     private static int Main(string[] args)
     {
@@ -62,7 +59,7 @@ internal static class Program
         {
             // This returns before the mutex is created, so an update run never holds the
             // single-instance lock.
-            return DeltaUpdateHelper.ApplyStagedSystemUpdate(AppContext.BaseDirectory, "Student", TrustedUnlockPublicKey, "2.8.6");
+            return DeltaUpdateHelper.ApplyStagedSystemUpdate(AppContext.BaseDirectory, "Student", ClassroomReleaseKey.DefaultPublicKey, ProtocolInfo.AppVersion);
         }
         DeltaUpdateHelper.CleanupReplacedFiles(AppContext.BaseDirectory);
         ApplicationConfiguration.Initialize();

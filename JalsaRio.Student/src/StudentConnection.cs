@@ -236,7 +236,7 @@ public sealed class StudentConnection : IAsyncDisposable
             var seconds = Math.Clamp(request.ExpiresInSeconds, 10, 300);
             _pairExpiresAt = DateTime.UtcNow.AddSeconds(seconds);
             info = new PairRequestInfo(request.PairId,
-                StudentProfile.CleanField(request.TeacherName, 24), TeacherAddress,
+                StudentProfile.CleanField(request.TeacherName, TrustedTeachers.MaxNameLength), TeacherAddress,
                 _sessionTeacherKey, DateTime.Now.AddSeconds(seconds));
         }
         StatusChanged?.Invoke($"教师机 {info.Address} 请求配对，请输入投影上的验证码。");
@@ -408,9 +408,9 @@ public sealed class StudentConnection : IAsyncDisposable
                 Auth = Security.Sign(
                     _config.SharedKey,
                     Security.StudentHelloMessage(challenge.Nonce, machineName, peerCertSha256)),
-                Version = 3,
+                Version = ProtocolInfo.Version,
                 Platform = "windows",
-                AppVersion = "2.8.6",
+                AppVersion = ProtocolInfo.AppVersion,
                 MacAddresses = NetworkTools.GetMacAddresses(),
                 // Managed power is advertised only when teacher keys are configured and power commands are allowed.
                 Capabilities = ManagedPowerAllowed
@@ -452,7 +452,7 @@ public sealed class StudentConnection : IAsyncDisposable
                     {
                         await WriteJsonAsync(stream, PacketType.StudentStatus,
                             new StudentStatusMessage { TeacherVerified = false, PublicKeysConfigured = true,
-                                AppVersion = "2.8.6", Note = "KEY_MISMATCH" }, token);
+                                AppVersion = ProtocolInfo.AppVersion, Note = StatusNotes.KeyMismatch }, token);
                         finishWriting?.Invoke();
                         // This short pause gives the mismatch status time to leave before the
                         // exception closes the connection. Send failures are ignored because
@@ -470,7 +470,7 @@ public sealed class StudentConnection : IAsyncDisposable
             }
             var unverifiedStatus = new StudentStatusMessage
             {
-                AppVersion = "2.8.6",
+                AppVersion = ProtocolInfo.AppVersion,
                 StudentName = NullIfEmpty(profile.StudentName),
                 SeatNumber = NullIfEmpty(profile.SeatNumber)
             };
@@ -617,7 +617,7 @@ public sealed class StudentConnection : IAsyncDisposable
         // welcome, without being trusted, never authorizes commands.
         var teacherKeySigned = trusted && trustedKeys.Any(key =>
             TeacherKey.Verify(key.Trim(), signedMessage, command.Signature));
-        if (command.Name == "display")
+        if (command.Name == CommandNames.Display)
         {
             if (!teacherKeySigned) return lastSeq;
             if (!blockPresentation) DisplayModeChanged?.Invoke(DisplayModes.Normalize(command.Mode));
@@ -625,7 +625,7 @@ public sealed class StudentConnection : IAsyncDisposable
         }
         // The config gate is checked before the signature, so a disabled machine reports that
         // power control is off even for signed commands.
-        if (command.Name is "shutdown" or "restart")
+        if (command.Name is CommandNames.Shutdown or CommandNames.Restart)
         {
             if (!ManagedPowerAllowed)
             {
@@ -640,7 +640,7 @@ public sealed class StudentConnection : IAsyncDisposable
             PowerCommand?.Invoke(command.Name);
             return command.Seq;
         }
-        if (command.Name == "open_url")
+        if (command.Name == CommandNames.OpenUrl)
         {
             if (!teacherKeySigned)
             {
@@ -666,7 +666,7 @@ public sealed class StudentConnection : IAsyncDisposable
             UrlReceived?.Invoke(uri.AbsoluteUri);
             return command.Seq;
         }
-        if (command.Name == "remind")
+        if (command.Name == CommandNames.Remind)
         {
             if (!teacherKeySigned) { if (PairingCandidate is not null) FileTrustRequired?.Invoke(); return lastSeq; }
             // The reminder is cleaned and limited to 80 characters. If nothing remains, it is
@@ -676,13 +676,13 @@ public sealed class StudentConnection : IAsyncDisposable
             ReminderReceived?.Invoke(reminder);
             return command.Seq;
         }
-        if (command.Name == "clear_hand")
+        if (command.Name == CommandNames.ClearHand)
         {
             if (!teacherKeySigned) return lastSeq;
             HandCleared?.Invoke();
             return command.Seq;
         }
-        if (command.Name == "file_offer")
+        if (command.Name == CommandNames.FileOffer)
         {
             return TryStartFileReceive(command, teacherKeySigned, ref activeReceive)
                 ? command.Seq : lastSeq;
@@ -719,8 +719,8 @@ public sealed class StudentConnection : IAsyncDisposable
 
         // "update_delta" is matched ordinally, so any other casing is handled as an ordinary
         // classroom file.
-        var mode = command.Mode ?? "save";
-        var selfUpdate = string.Equals(mode, "update_delta", StringComparison.Ordinal);
+        var mode = command.Mode ?? FileTransferModes.Save;
+        var selfUpdate = string.Equals(mode, FileTransferModes.UpdateDelta, StringComparison.Ordinal);
         if (!teacherKeySigned)
         {
             if (PairingCandidate is not null)
@@ -750,7 +750,7 @@ public sealed class StudentConnection : IAsyncDisposable
             {
                 var verified = UpdateChecker.VerifyAndCompare(
                     offer.ManifestJson, _config.ReleasePublicKey,
-                    "2.8.6", "windows");
+                    ProtocolInfo.AppVersion, "windows");
                 if (!verified.HasUpdate || string.IsNullOrWhiteSpace(verified.Manifest.WinStudentDeltaSha256)
                     || !verified.Manifest.WinStudentDeltaSha256.Equals(offer.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
@@ -827,7 +827,7 @@ public sealed class StudentConnection : IAsyncDisposable
         }
         try
         {
-            if (string.Equals(completed.Mode, "update_delta", StringComparison.Ordinal)
+            if (string.Equals(completed.Mode, FileTransferModes.UpdateDelta, StringComparison.Ordinal)
                 && completed.ManifestJson is not null && completed.LatestVersion is not null)
             {
                 // Update packages go to a uniquely named temp .zip with the version in the name.
@@ -848,7 +848,7 @@ public sealed class StudentConnection : IAsyncDisposable
                 File.Move(completed.TempPath, destination, overwrite: false);
                 // Flagged as a reference only when the offer asked for it and the name is an image
                 // name.
-                var isReference = string.Equals(completed.Mode, "reference_image", StringComparison.Ordinal)
+                var isReference = string.Equals(completed.Mode, FileTransferModes.ReferenceImage, StringComparison.Ordinal)
                     && FileTransferValidator.IsImageFileName(completed.CleanName);
                 StatusChanged?.Invoke("已接收课堂资料：" + Path.GetFileName(destination));
                 FileReceived?.Invoke(destination, Path.GetFileName(destination), isReference);

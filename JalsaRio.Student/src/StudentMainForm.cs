@@ -215,7 +215,7 @@ public sealed class StudentMainForm : Form
             _trayMenu.BackColor = FluentTheme.Surface;
             _trayMenu.ForeColor = FluentTheme.Ink;
         };
-        var header = new ToolStripMenuItem("星桥课堂同屏 · 学生端 v2.8.6") { Enabled = false };
+        var header = new ToolStripMenuItem($"星桥课堂同屏 · 学生端 v{ProtocolInfo.AppVersion}") { Enabled = false };
         _statusItem.Text = "正在启动学生端…";
         _statusItem.Enabled = false;
         _handItem.Click += (_, _) => ToggleHand();
@@ -355,7 +355,7 @@ public sealed class StudentMainForm : Form
             // Staging checks the manifest against ReleasePublicKey and the hard-coded current
             // version. Success starts a forced exit, not awaited here; failure only shows the
             // message.
-            if (DeltaUpdateHelper.StageAndTriggerDeltaUpdate(manifestJson, zipBytes, "Student", _config.ReleasePublicKey, "2.8.6", out var msg))
+            if (DeltaUpdateHelper.StageAndTriggerDeltaUpdate(manifestJson, zipBytes, "Student", _config.ReleasePublicKey, ProtocolInfo.AppVersion, out var msg))
             {
                 SetStatus(msg);
                 _ = ForceExitForUpdateAsync();
@@ -381,11 +381,11 @@ public sealed class StudentMainForm : Form
         _updateItem.Enabled = false;
         try
         {
-            var res = await UpdateChecker.CheckAsync(_config.UpdateManifestUrl, _config.ReleasePublicKey, "2.8.6", "windows");
+            var res = await UpdateChecker.CheckAsync(_config.UpdateManifestUrl, _config.ReleasePublicKey, ProtocolInfo.AppVersion, "windows");
             if (!res.HasUpdate)
             {
                 if (interactive)
-                    MessageBox.Show("当前学生端 v2.8.6 已是最新版本。", "星桥课堂同屏", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show($"当前学生端 v{ProtocolInfo.AppVersion} 已是最新版本。", "星桥课堂同屏", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
@@ -403,7 +403,7 @@ public sealed class StudentMainForm : Form
                     SetStatus("正在下载增量更新包 " + res.LatestVersion + "…");
                     // The download is checked against the manifest's SHA-256 before staging.
                     var patchBytes = await UpdateChecker.DownloadVerifiedAsync(res.Manifest.WinStudentDeltaUrl, res.Manifest.WinStudentDeltaSha256);
-                    if (DeltaUpdateHelper.StageAndTriggerDeltaUpdate(res.RawManifestJson, patchBytes, "Student", _config.ReleasePublicKey, "2.8.6", out var applyMsg))
+                    if (DeltaUpdateHelper.StageAndTriggerDeltaUpdate(res.RawManifestJson, patchBytes, "Student", _config.ReleasePublicKey, ProtocolInfo.AppVersion, out var applyMsg))
                     {
                         SetStatus(applyMsg);
                         await ForceExitForUpdateAsync();
@@ -767,7 +767,7 @@ public sealed class StudentMainForm : Form
     /// <summary>
     /// Any mode other than "window", null included, is reported as locked input.
     /// </summary>
-    private static string StatusForMode(string? mode) => mode == "window" ? "教师演示中 · 窗口模式" : "教师演示中 · 键鼠已锁定";
+    private static string StatusForMode(string? mode) => mode == DisplayModes.Window ? "教师演示中 · 窗口模式" : "教师演示中 · 键鼠已锁定";
 
     /// <summary>
     /// Runs every 2 s from the timer and on demand. With no presentation both rates are 0. Rates
@@ -787,7 +787,7 @@ public sealed class StudentMainForm : Form
             HandRaised = _handRaised,
             StudentName = string.IsNullOrWhiteSpace(_profile.StudentName) ? null : _profile.StudentName,
             SeatNumber = string.IsNullOrWhiteSpace(_profile.SeatNumber) ? null : _profile.SeatNumber,
-            AppVersion = "2.8.6",
+            AppVersion = ProtocolInfo.AppVersion,
         });
     }
 
@@ -797,11 +797,11 @@ public sealed class StudentMainForm : Form
     /// </summary>
     private void OnPowerCommand(string command) => RunOnUi(() =>
     {
-        SetStatus(command == "restart" ? "教师远程重启本机…" : "教师远程关闭本机…");
+        SetStatus(command == CommandNames.Restart ? "教师远程重启本机…" : "教师远程关闭本机…");
         ClosePresentation();
         SleepInhibitor.Release();
         try { PowerControl.Execute(command); }
-        catch (Exception ex) { SetStatus("远程" + (command == "restart" ? "重启" : "关机") + "失败：" + ex.Message); }
+        catch (Exception ex) { SetStatus("远程" + (command == CommandNames.Restart ? "重启" : "关机") + "失败：" + ex.Message); }
     });
 
     /// <summary>

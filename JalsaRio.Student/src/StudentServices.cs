@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using JalsaRio.Shared;
 
 namespace JalsaRio.Student;
 
@@ -37,8 +38,8 @@ internal static class PowerControl
     {
         var flag = command switch
         {
-            "shutdown" => "/s",
-            "restart" => "/r",
+            CommandNames.Shutdown => "/s",
+            CommandNames.Restart => "/r",
             _ => throw new ArgumentException("未知的电源命令：" + command),
         };
         using var process = Process.Start(new ProcessStartInfo("shutdown.exe", flag + " /t 0")
