@@ -157,7 +157,7 @@ public sealed class StudentConnection : IAsyncDisposable
     public event Action<string, string, string>? UpdatePackageReceived;
     public event Action? Disconnected;
     public event Action<string>? StatusChanged;
-    public event Action? FileTrustRequired;
+    public event Action? TrustRequired;
     public event Action<PairRequestInfo>? PairRequested;
 
     /// <summary>
@@ -517,7 +517,7 @@ public sealed class StudentConnection : IAsyncDisposable
                             if (!TeacherVerified)
                             {
                                 StatusChanged?.Invoke("收到同屏请求，但尚未信任此教师机。请老师在教师端点“发起配对”，再输入投影上的验证码。");
-                                if (PairingCandidate is not null) FileTrustRequired?.Invoke();
+                                if (PairingCandidate is not null) TrustRequired?.Invoke();
                                 break;
                             }
                             // An empty payload is treated as a 1920x1080 start. Otherwise the
@@ -649,7 +649,7 @@ public sealed class StudentConnection : IAsyncDisposable
                 if (PairingCandidate is not null)
                 {
                     StatusChanged?.Invoke("收到推送网页，但尚未信任此教师机。请老师在教师端点“发起配对”，再输入投影上的验证码。");
-                    FileTrustRequired?.Invoke();
+                    TrustRequired?.Invoke();
                 }
                 else
                     StatusChanged?.Invoke("收到未经教师公钥签名的网址推送，已拒绝。");
@@ -668,7 +668,7 @@ public sealed class StudentConnection : IAsyncDisposable
         }
         if (command.Name == CommandNames.Remind)
         {
-            if (!teacherKeySigned) { if (PairingCandidate is not null) FileTrustRequired?.Invoke(); return lastSeq; }
+            if (!teacherKeySigned) { if (PairingCandidate is not null) TrustRequired?.Invoke(); return lastSeq; }
             // The reminder is cleaned and limited to 80 characters. If nothing remains, it is
             // ignored without consuming the sequence number.
             var reminder = StudentProfile.CleanField(command.Payload, 80);
@@ -728,7 +728,7 @@ public sealed class StudentConnection : IAsyncDisposable
                 StatusChanged?.Invoke(selfUpdate
                     ? "收到教师推送的软件更新，但尚未信任这台教师机。完成验证码配对后请老师重新推送。"
                     : "收到课堂资料，但还没信任这台教师机，已拒收。完成验证码配对后请老师重新发送。");
-                FileTrustRequired?.Invoke();
+                TrustRequired?.Invoke();
             }
             else
                 StatusChanged?.Invoke(TeacherVerified

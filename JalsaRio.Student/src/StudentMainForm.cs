@@ -37,7 +37,7 @@ public sealed class StudentMainForm : Form
     /// Pair ids the student dismissed. OfferPairing skips them until an explicit connect click
     /// clears the set or the teacher sends a new request with the same id.
     /// </summary>
-    private readonly HashSet<string> _deferredTeachers = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _deferredPairIds = new(StringComparer.Ordinal);
     private readonly ToolStripMenuItem _teachersItem = new();
     private TeacherPairingForm? _pairingForm;
     /// <summary>
@@ -95,7 +95,7 @@ public sealed class StudentMainForm : Form
             // When already connected, the typed address is not used. ConnectDirectAsync(true)
             // clears deferred pairings and reopens pairing if the teacher is unverified.
             if (_connection.IsConnected) await ConnectDirectAsync(true);
-            else { _deferredTeachers.Clear(); await ConnectSafelyAsync(new IPEndPoint(ip, _config.TcpPort), true); }
+            else { _deferredPairIds.Clear(); await ConnectSafelyAsync(new IPEndPoint(ip, _config.TcpPort), true); }
         };
         var caption = new FluentLabel("自动发现也可由教师端发起。手动连接时填写教师机地址。", TextRole.Caption);
         var stack = FluentTheme.Stack(new FluentLabel("课堂连接", TextRole.Heading), _dashboardStatus, _dashboardProfile, profile, caption, address, connect);
@@ -139,10 +139,10 @@ public sealed class StudentMainForm : Form
         _discovery.StatusChanged += SetStatus;
         _connection.StatusChanged += SetStatus;
         _connection.Connected += OnConnected;
-        _connection.FileTrustRequired += () => RunOnUi(OfferPairing);
+        _connection.TrustRequired += () => RunOnUi(OfferPairing);
         // Removing the id from the deferred set lets a re-sent request show the card again even
         // after the student dismissed it.
-        _connection.PairRequested += request => RunOnUi(() => { _pendingPair = request; _deferredTeachers.Remove(request.PairId); OfferPairing(); });
+        _connection.PairRequested += request => RunOnUi(() => { _pendingPair = request; _deferredPairIds.Remove(request.PairId); OfferPairing(); });
         _connection.PresentationStarted += OnPresentationStarted;
         _connection.FrameReceived += OnFrameReceived;
         _connection.PresentationStopped += OnPresentationStopped;
@@ -579,7 +579,7 @@ public sealed class StudentMainForm : Form
         {
             // An explicit “连接教师机” click means the student wants to be reachable again,
             // including for teacher devices it has previously deferred at this boundary.
-            _deferredTeachers.Clear();
+            _deferredPairIds.Clear();
             if (_connection.IsConnected && !_connection.TeacherVerified)
             {
                 RunOnUi(OfferPairing);
@@ -625,7 +625,7 @@ public sealed class StudentMainForm : Form
         var request = _pendingPair;
         var canPair = request is not null && DateTime.Now < request.ExpiresAt && _connection.IsConnected &&
             !_connection.TeacherVerified && _connection.SessionTeacherKey == request.TeacherKey &&
-            !_deferredTeachers.Contains(request.PairId) && !_closeReady;
+            !_deferredPairIds.Contains(request.PairId) && !_closeReady;
         if (_pairingForm is { IsDisposed: false } existing)
         {
             // A card already open for the same pair id is left alone. Any other open card is
@@ -653,7 +653,7 @@ public sealed class StudentMainForm : Form
                 SetStatus("已信任教师机“" + (TrustedTeachers.NameOf(request.TeacherKey) ?? request.Address) + "”");
             }
             return outcome;
-        }, () => _deferredTeachers.Add(request.PairId));
+        }, () => _deferredPairIds.Add(request.PairId));
         // The reference check stops a late close of a replaced card from clearing the newer card's
         // field.
         card.FormClosed += (_, _) => { if (ReferenceEquals(_pairingForm, card)) _pairingForm = null; };

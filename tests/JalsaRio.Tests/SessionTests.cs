@@ -111,7 +111,7 @@ public class SessionTests
         var reminded = new TaskCompletionSource<string>();
         var refused = new TaskCompletionSource<bool>();
         teacher.Student.ReminderReceived += text => reminded.TrySetResult(text);
-        teacher.Student.FileTrustRequired += () => refused.TrySetResult(true);
+        teacher.Student.TrustRequired += () => refused.TrySetResult(true);
         await teacher.CommandAsync("remind", payload: "before");
         await Within(refused);
 
