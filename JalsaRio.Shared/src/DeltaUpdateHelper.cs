@@ -277,14 +277,8 @@ public static class DeltaUpdateHelper
         var extracted = new List<(string Target, string NewTemp)>();
         // Records every original renamed aside, so rollback can restore exactly those files.
         var renamed = new List<(string Target, string Replaced)>();
-        string suffixNewTmp;
-        {
-            // All temp and renamed files from one call share these first 8 hex characters of a
-            // GUID.
-            var guid = Guid.NewGuid();
-            var hex = guid.ToString("N");
-            suffixNewTmp = hex[..8];
-        }
+        // All temp and renamed files from one call share these first 8 hex characters of a GUID.
+        var suffixNewTmp = Guid.NewGuid().ToString("N")[..8];
         // Every entry is extracted before any existing file is touched, so a bad or failing entry
         // aborts without changing installed files.
         try

@@ -73,7 +73,7 @@ public sealed class TsFrameChunker
             // PES unit.
             filler[offset + 1] = (byte)((n == 0 ? 0x40 : 0x00) | ((pid >> 8) & 0x1F));
             filler[offset + 2] = (byte)(pid & 0xFF);
-            filler[offset + 3] = (byte)(0x10 | (((lastContinuity + 1 + n) & 0x0F)));
+            filler[offset + 3] = (byte)(0x10 | ((lastContinuity + 1 + n) & 0x0F));
         }
         // 192 packets of 184 payload bytes give 35328; minus the 6 bytes up to and including the
         // length field leaves 35322, which fits the 16-bit field.

@@ -432,8 +432,7 @@ public sealed class PresentationForm : FluentForm
         SyncRendererSize();
         Invalidate();
         // Track the old decoder's disposal so cleanup can wait for it.
-        var oldDestroy = old.DisposeAsync();
-        var retiring = oldDestroy.AsTask();
+        var retiring = old.DisposeAsync().AsTask();
         _retiringDecoders.Add(retiring);
         try
         {
@@ -748,11 +747,7 @@ public sealed class PresentationForm : FluentForm
         }
         var viewW = Math.Max(1, ClientSize.Width);
         var viewH = Math.Max(1, ClientSize.Height);
-        var dest = DestinationRect();
-        var destX = dest.X;
-        var destY = dest.Y;
-        var dstW = dest.W;
-        var dstH = dest.H;
+        var (destX, destY, dstW, dstH) = DestinationRect();
         var graphics = e.Graphics;
         var hdc = graphics.GetHdc();
         try

@@ -17,7 +17,7 @@ public enum PairStatus { Success, WrongCode, Locked, Expired }
 internal sealed record TrustedTeacher(string Key, string Name, DateTime AddedAt);
 
 /// <summary>Classroom-local trusted teacher identities.</summary>
-internal static partial class TrustedTeachers
+internal static class TrustedTeachers
 {
     internal const int MaxEntries = 8, MaxNameLength = 24;
     private static readonly object StoreLock = new();
@@ -33,7 +33,7 @@ internal static partial class TrustedTeachers
     /// </summary>
     internal static string CleanName(string? name, string fallback)
     {
-        string value = new(value: (name ?? string.Empty).Where(c => !char.IsControl(c)).ToArray());
+        string value = new((name ?? string.Empty).Where(c => !char.IsControl(c)).ToArray());
         value = value.Trim();
         if (value.Length > MaxNameLength) value = value[..MaxNameLength];
         return value.Length == 0 ? fallback : value;

@@ -5,13 +5,12 @@
  * rather than local edits. The row matching the current connection key is marked, and removing
  * that row warns that the live session will drop.
  */
-using System.Windows.Forms;
 using JalsaRio.Shared;
 
 namespace JalsaRio.Student;
 
 /// <summary>Manage the paired teacher hosts this student machine keeps (rename, remove).</summary>
-internal sealed class TrustedTeachersForm : System.Windows.Forms.Form
+internal sealed class TrustedTeachersForm : Form
 {
     private readonly ListView _list = new()
     {
