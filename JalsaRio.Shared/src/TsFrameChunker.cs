@@ -106,24 +106,24 @@ public sealed class TsFrameChunker
             HandlePacket(_pending, frames);
             _pendingLength = 0;
         }
-        while (data.Length - index >= PacketSize)
+        while (index < data.Length)
         {
-            // Skips one byte at a time until a sync byte, to regain packet alignment.
+            // Skips one byte at a time until a sync byte, to regain packet alignment; this also
+            // drops stray bytes before a held partial packet, so it always starts in sync.
             if (data[index] != 0x47)
             {
                 index++;
                 continue;
             }
+            if (data.Length - index < PacketSize)
+            {
+                break;
+            }
 
             HandlePacket(data.Slice(index, PacketSize), frames);
             index += PacketSize;
         }
-        // Fewer than 188 bytes remain here, so they fit in _pending; stray bytes before the next
-        // sync byte are dropped, so a held partial packet always starts in sync.
-        while (index < data.Length && data[index] != 0x47)
-        {
-            index++;
-        }
+        // Fewer than 188 bytes remain here, so they fit in _pending.
         var remaining = data.Length - index;
         if (remaining > 0)
         {
